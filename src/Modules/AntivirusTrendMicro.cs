@@ -262,7 +262,8 @@ namespace SelbeRia.Modules
 
             ApiResult res = ApiClient.Call(new
             {
-                send_data_antivirustrendmicro = GetJSONList(this._toSend).ToList(),
+                method = "send_data_antivirustrendmicro",
+                data = GetJSONList(this._toSend).ToList(),
                 alerts = alerts.ToJArray().ToList(),
                 device = Environment.MachineName
             });

@@ -245,7 +245,8 @@ namespace SelbeRia.Modules
 
             ApiResult res = ApiClient.Call(new
             {
-                send_data_applications = GetJSONList(this._toSend).ToList(),
+                method = "send_data_applications",
+                data = GetJSONList(this._toSend).ToList(),
                 alerts = alerts.ToJArray().ToList(),
                 device = Environment.MachineName
             });

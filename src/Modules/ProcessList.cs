@@ -1,4 +1,3 @@
-using SelbeRia.Collectors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

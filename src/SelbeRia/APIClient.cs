@@ -152,6 +152,11 @@ namespace SelbeRia
             return res;
         }
 
+        public ApiResult Call(string method, object data, object alerts, string device)
+        {
+            return Call(new { method, data, alerts, device });
+        }
+
         public byte[] DownloadBytes(string url)
         {
             Logger.Log("ApiClient: calling DownloadBytes: " + url, true);

@@ -7,7 +7,7 @@ namespace SelbeRia
     {
         static object sync = new object();
         static string fileName;
-        public static void Log(string source, string message, bool onlyIfDebug)
+        public static void Log(string source, string message, bool onlyIfDebug = false)
         {
             if (onlyIfDebug)
             {

@@ -9,7 +9,7 @@ namespace SelbeRia
 
         static ModuleList()
         {
-            _list = new List<SelbeRia.Modules.ModuleBase>();
+            _list = new List<ModuleBase>();
 
             _list.Add(new DeviceInfo());
             _list.Add(new ProcessList());
