@@ -1,0 +1,74 @@
+using Newtonsoft.Json.Linq;
+using SelbeRia.Modules;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace SelbeRia.Tests
+{
+    public class ModuleTests
+    {
+        /// <summary>Drives a module as the Scheduler does: its policies, Start, then Send until the call arrives.</summary>
+        public static JObject Run(ModuleBase module, TestServer server, string method, string policies = "[]", Func<JObject, bool> match = null)
+        {
+            module.UpdatePolicies(JArray.Parse(policies));
+            module.Start(new APIClient(server.Url));
+            return server.WaitFor(method, match, () => module.Send().Wait());
+        }
+
+        public static JArray Alerts(JObject call, string evt)
+        {
+            return (JArray)call["alerts"].First(a => (string)a["event"] == evt)["alerts"];
+        }
+
+        [Fact]
+        public void ProcessList_SendsProcesses_AlertsStoppedOne_KillsByName()
+        {
+            string dir = Agent.NewFolder();
+            string exe = Path.Combine(dir, "selbekilltest");
+            File.Copy("/bin/sleep", exe);
+            using var victim = Process.Start(exe, "60");
+            using var server = new TestServer();
+            var module = new ProcessList();
+            module.UpdatePolicies(JArray.Parse(@"[
+                {""id"":""1"",""event"":""processes-running"",""config"":{""killProcessByName"":[""selbekilltest""]}},
+                {""id"":""2"",""event"":""processes-stopped"",""config"":{""processNames"":[""nosuchprocess-selberia""]}}]"));
+            module.Start(new APIClient(server.Url));
+
+            Assert.True(victim.WaitForExit(20000));
+            SpinWait.SpinUntil(() => Scheduler.Instance.suppressor.GetValues(module.ModuleId).Count == 2, 20000);
+            module.Send().Wait();
+
+            JObject call = server.WaitFor("send_data_process");
+            Assert.True(TestServer.HasItem(call, new { name = "selbekilltest", path = exe }));
+            Assert.Equal(new[] { "selbekilltest" }, Alerts(call, "processes-running").Select(x => (string)x));
+            Assert.Equal(new[] { "nosuchprocess-selberia" }, Alerts(call, "processes-stopped").Select(x => (string)x));
+        }
+
+        [Fact]
+        public void TCPPortList_SendsAnOpenListener()
+        {
+            Agent.NewFolder();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using var server = new TestServer();
+            JObject call = Run(new TCPPortList(), server, "send_data_tcpports", match: c => TestServer.HasItem(c, new { address = "127.0.0.1", port }));
+            Assert.Equal(Environment.MachineName, (string)call["device"]);
+            listener.Stop();
+        }
+
+        [Fact]
+        public void NetworkAdapterList_SendsLoopback()
+        {
+            Agent.NewFolder();
+            using var server = new TestServer();
+            Run(new NetworkAdapterList(), server, "send_data_networkadapters", match: c => TestServer.HasItem(c, new { type = "Loopback", ip = "127.0.0.1" }));
+        }
+    }
+}
