@@ -44,7 +44,7 @@ namespace SelbeRia
             string oldValue = value;
             try
             {
-                value = c.DownloadString("http://icanhazip.com/");
+                value = c.DownloadString(Scheduler.ExternalIPUrl);
                 value = value.Trim();
             }
             catch(Exception e)

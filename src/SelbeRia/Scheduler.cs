@@ -17,6 +17,9 @@ namespace SelbeRia
 
         public static Scheduler Instance { get; private set; }
 
+        /// <summary>Where ExternalIP asks for this machine's external address (setting external_ip_url).</summary>
+        public static string ExternalIPUrl = "http://icanhazip.com/";
+
         public Suppressor suppressor;
         public bool _debug;
 
@@ -47,6 +50,7 @@ namespace SelbeRia
                 _interval = 60;
             }
             _dns = settings.GetStringList("dns").ToArray();
+            ExternalIPUrl = settings.GetString("external_ip_url") ?? ExternalIPUrl;
 
             _running = true;
             Thread t = new Thread(Run);
