@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -13,11 +14,12 @@ namespace SelbeRia.Tests
 {
     public class ModuleTests
     {
-        /// <summary>Drives a module as the Scheduler does: its policies, Start, then Send until the call arrives.</summary>
+        /// <summary>Drives a module as the Scheduler does: its policies, Start (collect, then policies, on its thread), then Send until the call arrives.</summary>
         public static JObject Run(ModuleBase module, TestServer server, string method, string policies = "[]", Func<JObject, bool> match = null)
         {
             module.UpdatePolicies(JArray.Parse(policies));
             module.Start(new APIClient(server.Url));
+            ((Thread)typeof(ModuleBase).GetField("_t", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module)).Join(20000);
             return server.WaitFor(method, match, () => module.Send().Wait());
         }
 
@@ -34,17 +36,11 @@ namespace SelbeRia.Tests
             File.Copy("/bin/sleep", exe);
             using var victim = Process.Start(exe, "60");
             using var server = new TestServer();
-            var module = new ProcessList();
-            module.UpdatePolicies(JArray.Parse(@"[
+            JObject call = Run(new ProcessList(), server, "send_data_process", @"[
                 {""id"":""1"",""event"":""processes-running"",""config"":{""killProcessByName"":[""selbekilltest""]}},
-                {""id"":""2"",""event"":""processes-stopped"",""config"":{""processNames"":[""nosuchprocess-selberia""]}}]"));
-            module.Start(new APIClient(server.Url));
+                {""id"":""2"",""event"":""processes-stopped"",""config"":{""processNames"":[""nosuchprocess-selberia""]}}]");
 
             Assert.True(victim.WaitForExit(20000));
-            SpinWait.SpinUntil(() => Scheduler.Instance.suppressor.GetValues(module.ModuleId).Count == 2, 20000);
-            module.Send().Wait();
-
-            JObject call = server.WaitFor("send_data_process");
             Assert.True(TestServer.HasItem(call, new { name = "selbekilltest", path = exe }));
             Assert.Equal(new[] { "selbekilltest" }, Alerts(call, "processes-running").Select(x => (string)x));
             Assert.Equal(new[] { "nosuchprocess-selberia" }, Alerts(call, "processes-stopped").Select(x => (string)x));

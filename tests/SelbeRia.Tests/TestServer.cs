@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SelbeRia.Tests
 {
-    /// <summary>A management server for the tests: records each POSTed JSON body and answers the canned result of its method.</summary>
+    /// <summary>A management server for the tests: records each POSTed JSON body and answers the result set for its method; a GET answers the caller's address.</summary>
     public sealed class TestServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
@@ -45,10 +45,15 @@ namespace SelbeRia.Tests
             {
                 HttpListenerContext ctx;
                 try { ctx = _listener.GetContext(); } catch { return; }
-                var body = JObject.Parse(new StreamReader(ctx.Request.InputStream).ReadToEnd());
-                Received.Enqueue(body);
-                Results.TryGetValue(body.Value<string>("method") ?? "", out string result);
-                byte[] answer = Encoding.UTF8.GetBytes(new JObject { ["success"] = true, ["result"] = result ?? "" }.ToString());
+                string text = ctx.Request.RemoteEndPoint.Address.ToString();
+                if (ctx.Request.HttpMethod == "POST")
+                {
+                    var body = JObject.Parse(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                    Received.Enqueue(body);
+                    Results.TryGetValue(body.Value<string>("method") ?? "", out string result);
+                    text = new JObject { ["success"] = true, ["result"] = result ?? "" }.ToString();
+                }
+                byte[] answer = Encoding.UTF8.GetBytes(text);
                 ctx.Response.OutputStream.Write(answer, 0, answer.Length);
                 ctx.Response.Close();
             }
@@ -90,7 +95,19 @@ namespace SelbeRia.Tests
             FsHelper.DataDir = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
             FsHelper.LogsDir = Directory.CreateDirectory(Path.Combine(dir, "logs")).FullName;
             new Scheduler(new AutoResetEvent(false), false);
+            Scheduler.ExternalIPUrl = "http://127.0.0.1:" + TestServer.FreePort() + "/";
             return dir;
         }
+
+        /// <summary>Writes the WMI stand-in's repository and points WMI_REPOSITORY at it.</summary>
+        public static void Wmi(string dir, string json)
+        {
+            string path = Path.Combine(dir, "wmi.json");
+            File.WriteAllText(path, json);
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", path);
+        }
+
+        /// <summary>A DMTF date (UTC) as WMI gives it.</summary>
+        public static string Dmtf(DateTime time) => time.ToUniversalTime().ToString("yyyyMMddHHmmss") + ".000000+000";
     }
 }
