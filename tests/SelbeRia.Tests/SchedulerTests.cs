@@ -13,7 +13,7 @@ namespace SelbeRia.Tests
     {
         private static readonly string Example = Path.Combine(AppContext.BaseDirectory, "example");
 
-        private static TestServer ExampleServer()
+        public static TestServer ExampleServer()
         {
             var server = new TestServer();
             foreach (string method in new[] { "get_policies", "process_trusted_processes" })
