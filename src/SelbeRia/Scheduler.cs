@@ -25,7 +25,6 @@ namespace SelbeRia
 
         private AutoResetEvent _waiter;
         private ManualResetEvent _stopEvent = new ManualResetEvent(false);
-        private volatile bool _running;
         private bool _dnsSet;
         private List<ModuleBase> _modules;
         private APIClient _api;
@@ -52,7 +51,6 @@ namespace SelbeRia
             _dns = settings.GetStringList("dns").ToArray();
             ExternalIPUrl = settings.GetString("external_ip_url") ?? ExternalIPUrl;
 
-            _running = true;
             Thread t = new Thread(Run);
             t.Name = "scheduler";
             t.IsBackground = true;
@@ -88,7 +86,7 @@ namespace SelbeRia
                 _modules = new List<ModuleBase>();
             }
 
-            while (_running)
+            while (!_stopEvent.WaitOne(0))
             {
                 try
                 {
@@ -129,7 +127,6 @@ namespace SelbeRia
 
         public void Stop()
         {
-            _running = false;
             _stopEvent.Set();
             foreach (ModuleBase module in _modules ?? new List<ModuleBase>())
             {
