@@ -102,6 +102,7 @@ namespace SelbeRia.Modules
         {
             try
             {
+                parsed = false;
                 uint hklmroot = 0x80000002;
                 string[] subkeys = new[] { @"SOFTWARE\WOW6432Node", @"SOFTWARE" };
 

@@ -1,7 +1,9 @@
 // Stand-in for Windows Management Instrumentation (System.Management) on machines without it.
 // WMI objects come from a JSON repository file: the path in WMI_REPOSITORY, else wmi.json beside
 // the program. Its top level maps namespaces (and "registry", for StdRegProv) to classes, each a list
-// of instances. The file is read at each query, and written back by the methods that change it.
+// of instances. A property whose value is a JSON object gives the out-parameters of the method it
+// names, listed in the method's own order (GetOwner: User, then Domain). The file is read at each
+// query, and written back by the methods that change it.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

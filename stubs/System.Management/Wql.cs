@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace System.Management
 {
@@ -10,6 +11,7 @@ namespace System.Management
     {
         public string ClassName { get; private set; }
         private Func<Func<string, object>, bool> _where = x => true;
+        private static readonly Regex Dmtf = new Regex(@"^\d{14}\.\d{6}[+-]\d{3}$");
         private readonly List<string> _tokens = new List<string>();
         private int _pos;
 
@@ -92,6 +94,11 @@ namespace System.Management
             if (!isText && !(value is string) && !(value is bool) && double.TryParse(literal, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
             {
                 c = Convert.ToDouble(value, CultureInfo.InvariantCulture).CompareTo(number);
+            }
+            else if (value is string text && Dmtf.IsMatch(text) && Dmtf.IsMatch(literal))
+            {
+                // DMTF datetimes compare as points in time, whatever their UTC offsets
+                c = ManagementDateTimeConverter.ToDateTime(text).CompareTo(ManagementDateTimeConverter.ToDateTime(literal));
             }
             else
             {

@@ -54,6 +54,7 @@ namespace SelbeRia.Tests
             { "root\\cimv2": { "Win32_NTLogEvent": [
                 { "LogFile": "Security", "EventCode": 4625, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddHours(-1))}}", "InsertionStrings": [ "", "", "", "", "", "mallory" ] },
                 { "LogFile": "Security", "EventCode": 4625, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddDays(-3))}}", "InsertionStrings": [ "", "", "", "", "", "old" ] },
+                { "LogFile": "Security", "EventCode": 4625, "TimeGenerated": "{{DateTime.UtcNow.AddHours(-26 + 5):yyyyMMddHHmmss}}.000000+300", "InsertionStrings": [ "", "", "", "", "", "old-offset" ] },
                 { "LogFile": "Security", "EventCode": 4624, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddHours(-1))}}", "InsertionStrings": [ "", "", "", "", "", "alice" ] } ] } }
             """);
             using var server = new TestServer();
@@ -70,14 +71,17 @@ namespace SelbeRia.Tests
             { "registry": {
                 "HKEY_LOCAL_MACHINE": {
                   "SYSTEM\\CurrentControlSet\\Control\\hivelist": { "\\REGISTRY\\USER\\S-1-5-21-1000": "x", "\\REGISTRY\\MACHINE\\SYSTEM": "y" },
-                  "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run": { "Updater": "C:\\Tools\\updater.exe" } },
+                  "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run": { "Updater": "C:\\Tools\\updater.exe", "Legacy": "legacy32.exe -background" } },
                 "HKEY_USERS": { "S-1-5-21-1000\\Software\\Microsoft\\Windows\\CurrentVersion\\Run": { "OneDrive": "C:\\Users\\alice\\OneDrive.exe" } } } }
             """);
             using var server = new TestServer();
+            server.Results["process_trusted_processes"] = """[ { "process_name": "legacy32", "is_trusted": true } ]""";
+            TrustedProcesses.Update(new APIClient(server.Url)).Wait();
             JObject call = Run(new AutorunList(), server, "send_data_autorun", """[ { "event": "autorun", "config": { "blockIfNotTrusted": false } } ]""");
             Assert.True(TestServer.HasItem(call, new { entry = "Updater", value = @"C:\Tools\updater.exe" }));
             Assert.True(TestServer.HasItem(call, new { entry = "OneDrive", value = @"C:\Users\alice\OneDrive.exe" }));
             Assert.Contains(@"Entry: OneDrive Value: C:\Users\alice\OneDrive.exe", AlertTexts(call, "autorun"));
+            Assert.DoesNotContain("Entry: Legacy Value: legacy32.exe -background", AlertTexts(call, "autorun"));
         }
 
         [Fact]
@@ -161,6 +165,15 @@ namespace SelbeRia.Tests
                 Assert.True(TestServer.HasItem(call, new { device = Environment.MachineName, version = c.version }), c.method);
                 Assert.Equal(c.alerts, AlertTexts(call, c.evt));
             }
+
+            // a later cycle reads ESET's ScannerVersion anew, here a plain date
+            Agent.Wmi(dir, $$"""
+            { "root\\cimv2": { "Win32_Process": [ { "Name": "egui.exe" } ] },
+              "registry": { "HKEY_LOCAL_MACHINE": { "SOFTWARE\\ESET\\ESET Security\\CurrentVersion\\Info": { "ProductVersion": "9.1.2", "ScannerVersion": "{{DateTime.Today:yyyyMMdd}}" } } } }
+            """);
+            long today = (long)DateTime.Today.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
+            JObject eset = Run(cases[0].module, server, cases[0].method, Policy("av-eset", ""), x => TestServer.HasItem(x, new { update = today }));
+            Assert.Empty(eset["alerts"]);
         }
 
         [Fact]

@@ -222,10 +222,10 @@ namespace SelbeRia.Modules {
         public string GetExeName(AutorunListData item) {
             string name = item.Value;
             string filename = Path.GetFileName(name);
-            if (filename.ToLower().Contains(".exe"))
-                filename = filename.ToLower().Substring(0, filename.Length - 4);
             if (filename.ToLower().Contains(" "))
                 filename = filename.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0];
+            if (filename.ToLower().Contains(".exe"))
+                filename = filename.ToLower().Substring(0, filename.Length - 4);
             return filename;
         }
 
