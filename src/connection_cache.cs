@@ -245,8 +245,6 @@ namespace SelbeRia.AppValidation
 
         private void threadSignCheckJob()
         {
-            String content = null;
-
             try
             {
                 while (true)
@@ -279,6 +277,7 @@ namespace SelbeRia.AppValidation
                         {
                             Tuple<ConnectionEntryHistory, ProcessCache.ProcessEntry> t = ((Tuple<ConnectionEntryHistory, ProcessCache.ProcessEntry>)param);
                             ProcessCache.ProcessEntry p = t.Item2;
+                            String content = null;
                             String pathArgument = "([Text.Encoding]::Unicode.GetString([Convert]::FromBase64String('" + Convert.ToBase64String(Encoding.Unicode.GetBytes(p.ExecutablePath ?? String.Empty)) + "')))";
 
                             String host = "localhost";
@@ -358,7 +357,7 @@ namespace SelbeRia.AppValidation
                             if (!String.IsNullOrWhiteSpace(content))
                             {
                                 List<String> raw = content.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
-                                if (content.Contains("Select-Object"))
+                                if (content.Contains("Select-Object") || !raw.Any(x => x.ToLower().Trim().StartsWith("issuer")))
                                 {
                                     // No issuer information...Unsigned
                                     ps = new ProcessCache.ProcSignature();
@@ -408,6 +407,7 @@ namespace SelbeRia.AppValidation
                             }
 
                             // Get SHA-256 hash
+                            content = null;
                             filename = Stopwatch.GetTimestamp().ToString() + ".txt";
                             tempPath = "C:\\WINDOWS\\temp\\" + filename;
                             tempPath2 = "\\\\" + host + "\\admin$\\temp\\" + filename;
@@ -656,7 +656,7 @@ namespace SelbeRia.AppValidation
                 }
                 else
                 {
-                    if (entry.ProcessPath.Contains("\\"))
+                    if (entry.ProcessPath != null && entry.ProcessPath.Contains("\\"))
                     {
                         entry.URL = DNSCache.Instance.FindURL(entry.RemoteAddress);
 

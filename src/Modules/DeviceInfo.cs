@@ -134,9 +134,8 @@ namespace SelbeRia.Modules
 
             var ip = NetworkInterface.GetAllNetworkInterfaces()
                   .Where(xx => xx != null && xx.OperationalStatus == OperationalStatus.Up && xx.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                  .Select(yy => yy.GetIPProperties().UnicastAddresses)
-                  .FirstOrDefault()
-                  ?.Where(xx => xx != null && xx.Address != null && xx.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) //ipv4
+                  .SelectMany(yy => yy.GetIPProperties().UnicastAddresses)
+                  .Where(xx => xx != null && xx.Address != null && xx.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) //ipv4
                   .FirstOrDefault()
                   ;
 
@@ -242,9 +241,8 @@ namespace SelbeRia.Modules
 
             var ip = NetworkInterface.GetAllNetworkInterfaces()
                   .Where(xx => xx != null && xx.OperationalStatus == OperationalStatus.Up && xx.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                  .Select(yy => yy.GetIPProperties().UnicastAddresses)
-                  .FirstOrDefault()
-                  ?.Where(xx => xx != null && xx.Address != null && xx.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) //ipv4
+                  .SelectMany(yy => yy.GetIPProperties().UnicastAddresses)
+                  .Where(xx => xx != null && xx.Address != null && xx.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) //ipv4
                   .FirstOrDefault()
                   ;
 

@@ -87,7 +87,7 @@ namespace SelbeRia.Modules
             _tresholdMinutes = policy.Config.GetInt("treshold");
             if (_tresholdMinutes > (DateTime.Now - _lastSendDate).TotalMinutes)
             {
-                _toSend.Clear();
+                // within the threshold after the last send: no alert; the logins wait to be sent
             }
             else
             {

@@ -96,7 +96,7 @@ namespace SelbeRia.Modules
                 string folderName = policy.Config.GetString("folderName");
                 string fileName = policy.Config.GetString("fileName");
                 foreach (var item in _toSend)
-                {    if (  item.Directory == folderName  &&  StringEx.WildCardMatch(fileName, fileName))
+                {    if (  item.Directory == folderName  &&  StringEx.WildCardMatch(item.Name, fileName))
                     {
                         alert.AddInfo(item.ToString());
                     }
@@ -261,8 +261,8 @@ namespace SelbeRia.Modules
                                             count = 1;
                                         else
                                         {
-                                            string line = l.Trim().Trim("\"".ToCharArray());
-                                            List<string> cols = line.Split("\",\"".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                                            string line = l.Trim();
+                                            List<string> cols = line.Substring(1, line.Length - 2).Split(new[] { "\",\"" }, StringSplitOptions.None).ToList();
                                             item.Name = cols[0];
                                             item.Directory = cols[1];
                                             item.LastWriteTime = cols[2];
@@ -336,10 +336,8 @@ namespace SelbeRia.Modules
                         Scheduler.Instance.suppressor.RemoveValue(this.ModuleId, alertString);
                     }
                 }
+                _toSend.Clear();
             }
-
-
-            _toSend.Clear();
 
 
             return null;

@@ -248,10 +248,6 @@ namespace SelbeRia.Modules
                     File.WriteAllText(_dataPath, this._db.ToString());
                 }
             }
-            else
-            {
-                _toSend.Clear();
-            }
 
             return null;
         }

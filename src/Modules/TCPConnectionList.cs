@@ -88,9 +88,12 @@ namespace SelbeRia.Modules
                 return null;
             }
             ApiResult res = ApiClient.Call(new { method = "send_data_tcpconnections", data = _toSend.Select(x => x.ToJobject()).ToList(), device = Environment.MachineName });
-            lock (_sync)
+            if (res.Success)
             {
-                _toSend.Clear();
+                lock (_sync)
+                {
+                    _toSend.Clear();
+                }
             }
             return null;
         }

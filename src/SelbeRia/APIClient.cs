@@ -34,7 +34,7 @@ namespace SelbeRia
             {
                 try
                 {
-                    ServicePointManager.ServerCertificateValidationCallback +=
+                    ServicePointManager.ServerCertificateValidationCallback =
                                (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 }
                 catch (Exception ex)
@@ -47,7 +47,7 @@ namespace SelbeRia
                 bool secProtSet = false;
                 try
                 {
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
                     secProtSet = true;
                 }
                 catch { }
@@ -55,7 +55,7 @@ namespace SelbeRia
                 {
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
                         secProtSet = true;
                     }
                     catch { }
@@ -65,7 +65,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
                         secProtSet = true;
                     }
                     catch { }
@@ -75,7 +75,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls);
                         secProtSet = true;
                     }
                     catch { }
@@ -85,7 +85,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
                         secProtSet = true;
                     }
                     catch { }
@@ -165,7 +165,7 @@ namespace SelbeRia
             {
                 try
                 {
-                    ServicePointManager.ServerCertificateValidationCallback +=
+                    ServicePointManager.ServerCertificateValidationCallback =
                                (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 }
                 catch (Exception ex)
@@ -178,7 +178,7 @@ namespace SelbeRia
                 bool secProtSet = false;
                 try
                 {
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
                     secProtSet = true;
                 }
                 catch { }
@@ -186,7 +186,7 @@ namespace SelbeRia
                 {
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
                         secProtSet = true;
                     }
                     catch { }
@@ -196,7 +196,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
                         secProtSet = true;
                     }
                     catch { }
@@ -206,7 +206,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls);
                         secProtSet = true;
                     }
                     catch { }
@@ -216,7 +216,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
                         secProtSet = true;
                     }
                     catch { }
@@ -263,7 +263,7 @@ namespace SelbeRia
             {
                 try
                 {
-                    ServicePointManager.ServerCertificateValidationCallback +=
+                    ServicePointManager.ServerCertificateValidationCallback =
                                (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 }
                 catch (Exception ex)
@@ -276,7 +276,7 @@ namespace SelbeRia
                 bool secProtSet = false;
                 try
                 {
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
                     secProtSet = true;
                 }
                 catch { }
@@ -284,7 +284,7 @@ namespace SelbeRia
                 {
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
                         secProtSet = true;
                     }
                     catch { }
@@ -294,7 +294,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
                         secProtSet = true;
                     }
                     catch { }
@@ -304,7 +304,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls);
                         secProtSet = true;
                     }
                     catch { }
@@ -314,7 +314,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3);
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
                         secProtSet = true;
                     }
                     catch { }

@@ -41,9 +41,22 @@ namespace SelbeRia.Tests
         public void ApiCall_ToClosedPort_IsNotSuccess()
         {
             Agent.NewFolder();
-            ApiResult res = new APIClient("http://127.0.0.1:" + TestServer.FreePort() + "/").Call(new { method = "get_policies" });
+            var api = new APIClient("http://127.0.0.1:" + TestServer.FreePort() + "/");
+            ApiResult res = api.Call(new { method = "get_policies" });
             Assert.False(res.Success);
             Assert.Null(res.GetResult<Newtonsoft.Json.Linq.JArray>());
+            // each call sets the one certificate check, it does not add another
+            api.Call(new { method = "get_policies" });
+#pragma warning disable SYSLIB0014
+            Assert.Single(System.Net.ServicePointManager.ServerCertificateValidationCallback.GetInvocationList());
+#pragma warning restore SYSLIB0014
+        }
+
+        [Fact]
+        public void DateTimeExt_CountsFromUnixEpoch()
+        {
+            Assert.Equal(0, System.DateTime.UnixEpoch.ToUnixUTCTime());
+            Assert.Equal(System.DateTime.UnixEpoch, DateTimeExt.FromUnixTimeToUTC(0));
         }
 
         [Fact]

@@ -20,6 +20,8 @@ namespace SelbeRia.Tests
         private readonly HttpListener _listener = new HttpListener();
         public readonly ConcurrentQueue<JObject> Received = new ConcurrentQueue<JObject>();
         public readonly Dictionary<string, string> Results = new Dictionary<string, string>();
+        /// <summary>When set, every POST is answered success: false, as a server that rejects the data.</summary>
+        public bool Rejects;
         public string Url { get; }
 
         public TestServer()
@@ -51,7 +53,7 @@ namespace SelbeRia.Tests
                     var body = JObject.Parse(new StreamReader(ctx.Request.InputStream).ReadToEnd());
                     Received.Enqueue(body);
                     Results.TryGetValue(body.Value<string>("method") ?? "", out string result);
-                    text = new JObject { ["success"] = true, ["result"] = result ?? "" }.ToString();
+                    text = new JObject { ["success"] = !Rejects, ["result"] = result ?? "" }.ToString();
                 }
                 byte[] answer = Encoding.UTF8.GetBytes(text);
                 ctx.Response.OutputStream.Write(answer, 0, answer.Length);

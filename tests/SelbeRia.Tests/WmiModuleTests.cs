@@ -58,9 +58,19 @@ namespace SelbeRia.Tests
                 { "LogFile": "Security", "EventCode": 4624, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddHours(-1))}}", "InsertionStrings": [ "", "", "", "", "", "alice" ] } ] } }
             """);
             using var server = new TestServer();
-            JObject call = Run(new FailedLoginList(), server, "send_data_failedlogin", """[ { "event": "failedlogin", "config": { "treshold": 0 } } ]""");
+            var module = new FailedLoginList();
+            JObject call = Run(module, server, "send_data_failedlogin", """[ { "event": "failedlogin", "config": { "treshold": 0 } } ]""");
             Assert.Equal(new[] { "mallory" }, call["inventory"].Select(x => (string)x["login"]));
             Assert.Contains("Login:mallory", Assert.Single(AlertTexts(call, "failedlogin")));
+
+            // a cycle within the threshold after that send raises no alert, but still sends the new login
+            System.Threading.Thread.Sleep(1500);
+            Agent.Wmi(dir, $$"""
+            { "root\\cimv2": { "Win32_NTLogEvent": [ { "LogFile": "Security", "EventCode": 4625, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now)}}", "InsertionStrings": [ "", "", "", "", "", "trudy" ] } ] } }
+            """);
+            JObject later = Run(module, server, "send_data_failedlogin", """[ { "event": "failedlogin", "config": { "treshold": 60 } } ]""", x => x != call);
+            Assert.Equal(new[] { "trudy" }, later["inventory"].Select(x => (string)x["login"]));
+            Assert.Empty(later["alerts"]);
         }
 
         [Fact]
@@ -71,17 +81,18 @@ namespace SelbeRia.Tests
             { "registry": {
                 "HKEY_LOCAL_MACHINE": {
                   "SYSTEM\\CurrentControlSet\\Control\\hivelist": { "\\REGISTRY\\USER\\S-1-5-21-1000": "x", "\\REGISTRY\\MACHINE\\SYSTEM": "y" },
-                  "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run": { "Updater": "C:\\Tools\\updater.exe", "Legacy": "legacy32.exe -background" } },
+                  "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run": { "Updater": "C:\\Tools\\updater.exe", "Legacy": "legacy32.exe -background", "Quoted": "\"quoted32.exe\" -silent" } },
                 "HKEY_USERS": { "S-1-5-21-1000\\Software\\Microsoft\\Windows\\CurrentVersion\\Run": { "OneDrive": "C:\\Users\\alice\\OneDrive.exe" } } } }
             """);
             using var server = new TestServer();
-            server.Results["process_trusted_processes"] = """[ { "process_name": "legacy32", "is_trusted": true } ]""";
+            server.Results["process_trusted_processes"] = """[ { "process_name": "legacy32", "is_trusted": true }, { "process_name": "quoted32", "is_trusted": true } ]""";
             TrustedProcesses.Update(new APIClient(server.Url)).Wait();
             JObject call = Run(new AutorunList(), server, "send_data_autorun", """[ { "event": "autorun", "config": { "blockIfNotTrusted": false } } ]""");
             Assert.True(TestServer.HasItem(call, new { entry = "Updater", value = @"C:\Tools\updater.exe" }));
             Assert.True(TestServer.HasItem(call, new { entry = "OneDrive", value = @"C:\Users\alice\OneDrive.exe" }));
             Assert.Contains(@"Entry: OneDrive Value: C:\Users\alice\OneDrive.exe", AlertTexts(call, "autorun"));
             Assert.DoesNotContain("Entry: Legacy Value: legacy32.exe -background", AlertTexts(call, "autorun"));
+            Assert.DoesNotContain("Entry: Quoted Value: \"quoted32.exe\" -silent", AlertTexts(call, "autorun"));
         }
 
         [Fact]
@@ -129,8 +140,12 @@ namespace SelbeRia.Tests
                 { "LogFile": "Security", "EventCode": 4624, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddHours(-1))}}" },
                 { "LogFile": "System", "EventCode": 4720, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddHours(-1))}}" } ] } }
             """);
+            using var rejecting = new TestServer { Rejects = true };
             using var server = new TestServer();
-            JObject call = Run(new ImportantEvents(), server, "send_data_securityevents", """[ { "event": "important-events", "config": { "eventIDList": [ "4720" ] } } ]""");
+            string policies = """[ { "event": "important-events", "config": { "eventIDList": [ "4720" ] } } ]""";
+            var module = new ImportantEvents();
+            Run(module, rejecting, "send_data_securityevents", policies);
+            JObject call = Run(module, server, "send_data_securityevents", policies);
             Assert.Equal(new[] { "1102", "4720" }, call["data"].Select(x => (string)x["event"]).OrderBy(x => x));
             Assert.StartsWith("Date: ", Assert.Single(AlertTexts(call, "important-events")));
             Assert.EndsWith("EventCode: 4720  Device: " + Environment.MachineName, AlertTexts(call, "important-events")[0]);

@@ -220,7 +220,7 @@ namespace SelbeRia.Modules {
         }
 
         public string GetExeName(AutorunListData item) {
-            string name = item.Value;
+            string name = item.Value.StartsWith("\"") ? item.Value.Split('"')[1] : item.Value;
             string filename = Path.GetFileName(name);
             if (filename.ToLower().Contains(" "))
                 filename = filename.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0];

@@ -352,8 +352,8 @@ namespace SelbeRia.Modules
                         Scheduler.Instance.suppressor.RemoveValue(this.ModuleId, alertString);
                     }
                 }
+                _toSend.Clear();
             }
-            _toSend.Clear();
             return null;
         }
         #endregion
