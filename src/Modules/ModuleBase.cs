@@ -44,8 +44,7 @@ namespace SelbeRia.Modules
         {
             try
             {
-                var taskCollect = await Collect();
-                
+                await Collect();
             }
             catch (Exception ex)
             {
@@ -55,7 +54,7 @@ namespace SelbeRia.Modules
 
             try
             {
-                var taskActions = await ExecutePolicies();
+                await ExecutePolicies();
             }
             catch (Exception ex)
             {
@@ -66,9 +65,8 @@ namespace SelbeRia.Modules
         public void UpdatePolicies(JArray policyList)
         {
             List<Policy> policies = new List<Policy>();
-            foreach (JObject policyList_item in policyList)
+            foreach (JObject item in policyList)
             {
-                JObject item = (JObject)policyList_item;
                 Policy p = new Policy(item);
                 policies.Add(p);
             }
@@ -79,7 +77,7 @@ namespace SelbeRia.Modules
         protected abstract Task<dynamic> ExecutePolicies();
         public abstract Task<dynamic> Send();
 
-        public JArray GetPoliesJArray()
+        public JArray GetPolicyCodesJArray()
         {
             JArray res = new JArray();
             foreach (var item in _policyCodes)

@@ -94,7 +94,7 @@ namespace SelbeRia
                     JArray policies = _api.Call(new { method = "get_policies", device = Environment.MachineName }).GetResult<JArray>() ?? new JArray();
                     foreach (ModuleBase module in _modules)
                     {
-                        List<string> codes = module.GetPoliesJArray().Select(x => x.ToString()).ToList();
+                        List<string> codes = module.GetPolicyCodesJArray().Select(x => x.ToString()).ToList();
                         module.UpdatePolicies(new JArray(policies.OfType<JObject>().Where(x => codes.Contains(x.GetString("event")))));
                         module.Start(_api);
                     }
