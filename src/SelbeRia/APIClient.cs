@@ -10,8 +10,6 @@ namespace SelbeRia
 {
     public class APIClient
     {
-        private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
         private string url;
         private string baseAddress;
 
@@ -47,7 +45,7 @@ namespace SelbeRia
                 bool secProtSet = false;
                 try
                 {
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                     secProtSet = true;
                 }
                 catch { }
@@ -55,7 +53,7 @@ namespace SelbeRia
                 {
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         secProtSet = true;
                     }
                     catch { }
@@ -65,7 +63,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11;
                         secProtSet = true;
                     }
                     catch { }
@@ -75,7 +73,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                         secProtSet = true;
                     }
                     catch { }
@@ -85,7 +83,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         secProtSet = true;
                     }
                     catch { }
@@ -95,7 +93,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         secProtSet = true;
                     }
                     catch { }
@@ -178,7 +176,7 @@ namespace SelbeRia
                 bool secProtSet = false;
                 try
                 {
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                     secProtSet = true;
                 }
                 catch { }
@@ -186,7 +184,7 @@ namespace SelbeRia
                 {
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         secProtSet = true;
                     }
                     catch { }
@@ -196,7 +194,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11;
                         secProtSet = true;
                     }
                     catch { }
@@ -206,7 +204,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                         secProtSet = true;
                     }
                     catch { }
@@ -216,7 +214,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         secProtSet = true;
                     }
                     catch { }
@@ -226,7 +224,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         secProtSet = true;
                     }
                     catch { }
@@ -276,7 +274,7 @@ namespace SelbeRia
                 bool secProtSet = false;
                 try
                 {
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                     secProtSet = true;
                 }
                 catch { }
@@ -284,7 +282,7 @@ namespace SelbeRia
                 {
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         secProtSet = true;
                     }
                     catch { }
@@ -294,7 +292,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11;
                         secProtSet = true;
                     }
                     catch { }
@@ -304,7 +302,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                         secProtSet = true;
                     }
                     catch { }
@@ -314,7 +312,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         secProtSet = true;
                     }
                     catch { }
@@ -324,7 +322,7 @@ namespace SelbeRia
 
                     try
                     {
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.SystemDefault);
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         secProtSet = true;
                     }
                     catch { }
@@ -382,7 +380,7 @@ namespace SelbeRia
                         {
                             try
                             {
-                                result = (T)(JObject.Parse(r.Raw) as T);
+                                result = JObject.Parse(r.Raw) as T;
                             }
                             catch { }
                         }
