@@ -263,8 +263,7 @@ namespace SelbeRia.Modules
             JArray ja = new JArray();
             foreach (AntivirusEsetData t in items)
             {
-                var jo = (JObject)t.ToJobject();
-                ja.Add(jo);
+                ja.Add(t.ToJobject());
             }
             return ja;
         }

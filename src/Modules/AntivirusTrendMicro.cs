@@ -296,8 +296,7 @@ namespace SelbeRia.Modules
             JArray arr = new JArray();
             foreach (AntivirusTrendMicroData item in items)
             {
-                JObject obj = (JObject)item.ToJobject();
-                arr.Add(obj);
+                arr.Add(item.ToJobject());
             }
             return arr;
         }

@@ -286,8 +286,7 @@ namespace SelbeRia.Modules
             JArray arr = new JArray();
             foreach (ApplicationListData item in items)
             {
-                JObject obj = (JObject)item.ToJobject();
-                arr.Add(obj);
+                arr.Add(item.ToJobject());
             }
             return arr;
         }

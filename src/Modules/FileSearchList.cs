@@ -54,7 +54,7 @@ namespace SelbeRia.Modules
 
         public FileSearchList()
         {
-            _policyFuncs.Add("file-search", new Action<Policy>(PolicyExec));
+            _policyFuncs.Add("file-search", PolicyExec);
             _policyCodes.Add("file-search");
             _toSend = new List<FileSearchListData>();
 
@@ -348,8 +348,7 @@ namespace SelbeRia.Modules
             JArray res = new JArray();
             foreach (var item in items)
             {
-                JObject i = (JObject)item.ToJobject();
-                res.Add(i);
+                res.Add(item.ToJobject());
             }
             return res;
         }

@@ -55,7 +55,7 @@ namespace SelbeRia.Modules
 
         public ImportantEvents()
         {
-            _policyFuncs.Add("important-events", new Action<Policy>(PolicyExec));
+            _policyFuncs.Add("important-events", PolicyExec);
             _policyCodes.Add("important-events");
 
             _data = new List<ImportantEventsData>();
@@ -257,8 +257,7 @@ namespace SelbeRia.Modules
             JArray res = new JArray();
             foreach (var item in items)
             {
-                JObject i = (JObject)item.ToJobject();
-                res.Add(i);
+                res.Add(item.ToJobject());
             }
             return res;
         }

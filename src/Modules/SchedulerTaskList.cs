@@ -282,8 +282,7 @@ namespace SelbeRia.Modules
             JArray arr = new JArray();
             foreach(var item in items)
             {
-                JObject obj = (JObject)item.ToJobject();
-                arr.Add(obj);
+                arr.Add(item.ToJobject());
             }
             return arr;
         }

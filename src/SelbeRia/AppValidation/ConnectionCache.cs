@@ -379,7 +379,6 @@ namespace SelbeRia.AppValidation
                                         }
                                         raw.RemoveAt(0);
                                     }
-                                    int l0 = 0;
                                     int l1 = raw[0].IndexOf("Status");
                                     int l2 = raw[0].IndexOf("IsOSBinary");
                                     if (raw.Count > 2)
@@ -605,7 +604,7 @@ namespace SelbeRia.AppValidation
                 // Verify signature...
                 if (!list.ProcessSignatureChecked)
                 {
-                    list.ProcessSignatureChecked = proc.Signature != null ? true : false;
+                    list.ProcessSignatureChecked = proc.Signature != null;
                     if (!list.ProcessSignatureChecked)
                     {
                         signCheckQueue.Enqueue(item);

@@ -301,8 +301,7 @@ namespace SelbeRia.Modules
 
             foreach (AntivirusSophosData an in items)
             {
-                JObject j = (JObject)an.ToJobject();
-                result.Add(j);
+                result.Add(an.ToJobject());
             }
 
             return result;

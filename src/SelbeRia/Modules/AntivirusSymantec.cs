@@ -308,8 +308,7 @@ namespace SelbeRia.Modules
 
             foreach (AntivirusSymantecData an in items)
             {
-                JObject j = (JObject)an.ToJobject();
-                result.Add(j);
+                result.Add(an.ToJobject());
             }
 
             return result;

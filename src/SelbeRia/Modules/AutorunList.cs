@@ -21,7 +21,7 @@ namespace SelbeRia.Modules {
         private object _sync = new object();
 
         public AutorunList() {
-            _policyFuncs.Add("autorun", new Action<Policy>(ExecutePolicy));
+            _policyFuncs.Add("autorun", ExecutePolicy);
             _policyCodes.Add("autorun");
             _toSend = new List<AutorunListData>();
             _data = new List<AutorunListData>();

@@ -20,7 +20,7 @@ namespace SelbeRia.Modules {
         private object _sync = new object();
 
         public ComputerAnalysis() {
-            _policyFuncs.Add("computer-analysis", new Action<Policy>(ExecutePolicy));
+            _policyFuncs.Add("computer-analysis", ExecutePolicy);
             _policyCodes.Add("computer-analysis");
             _data = new List<ComputerAnalysisData>();
             _toSend = new List<ComputerAnalysisData>();
@@ -150,8 +150,7 @@ namespace SelbeRia.Modules {
         private JArray GetJSONList(List<ComputerAnalysis.ComputerAnalysisData> items) {
             JArray jarr = new JArray();
             foreach(var item in items) {
-                JObject jitem = (JObject)item.ToJobject();
-                jarr.Add(jitem);
+                jarr.Add(item.ToJobject());
             }
             return jarr;
         }

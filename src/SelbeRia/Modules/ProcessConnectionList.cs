@@ -28,7 +28,7 @@ namespace SelbeRia.Modules
 
         public ProcessConnectionList()
         {
-            _policyFuncs.Add("process-connection", (Action<Policy>)PolicyExec);
+            _policyFuncs.Add("process-connection", PolicyExec);
             _policyCodes.Add("process-connection");
             _data = new List<ProcessConnectionListData>();
             _toSend = new List<ProcessConnectionListData>();
@@ -339,7 +339,7 @@ namespace SelbeRia.Modules
             {
                 method = "send_data_processconnections",
                 data = GetJSONList(_toSend).ToList(),
-                alerts = AlertExt.ToJArray(alerts).ToList(),
+                alerts = alerts.ToJArray().ToList(),
                 device = System.Environment.MachineName
             });
             if (res.Success == true)
@@ -366,9 +366,7 @@ namespace SelbeRia.Modules
 
             foreach (var item in items)
             {
-                var ji = item.ToJobject();
-                JObject jIt = (JObject)ji;
-                jList.Add(jIt);
+                jList.Add(item.ToJobject());
             }
             return jList;
         }

@@ -134,8 +134,7 @@ namespace SelbeRia.Modules
 
         public string GetExeName(string value)
         {
-            var value2 = value;
-            var fileName = Path.GetFileName(value2);
+            var fileName = Path.GetFileName(value);
             if (fileName.ToLower().Contains(".exe"))
             {
                 fileName = fileName.Substring(0, fileName.ToLower().IndexOf(".exe"));
@@ -257,8 +256,7 @@ namespace SelbeRia.Modules
             JArray result = new JArray();
             foreach (var item in items)
             {
-                JObject obj = (JObject)item.ToJobject();
-                result.Add(obj);
+                result.Add(item.ToJobject());
             }
             return result;
         }

@@ -231,8 +231,7 @@ namespace SelbeRia.Modules
             JArray result = new JArray();
             foreach (var item in items)
             {
-                JObject obj = (JObject)item.ToJobject();
-                result.Add(obj);
+                result.Add(item.ToJobject());
             }
             return result;
         }
