@@ -107,7 +107,7 @@ namespace SelbeRia.AppValidation
             String host = "localhost";
             String filename = Stopwatch.GetTimestamp().ToString() + ".txt";
             String tempPath = "C:\\WINDOWS\\temp\\" + filename;
-            String tempPath2 = "\\\\" + host + "\\admin$\\temp\\" + filename;
+            String tempSharePath = "\\\\" + host + "\\admin$\\temp\\" + filename;
             String cmdCommand = "chcp 437 | netstat /on";
             String command = "cmd.exe /c \"" + cmdCommand + "\" > " + tempPath;
 
@@ -131,11 +131,9 @@ namespace SelbeRia.AppValidation
 
                         ManagementBaseObject outParams = mc.InvokeMethod("Create", inParams, null);
                         Boolean ready = true;
-                        Int32 tpo = 0;
                         while (ready)
                         {
                             Thread.Sleep(100);
-                            tpo++;
 
                             String pid = outParams.Properties["ProcessId"].Value.ToString();
                             ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
@@ -146,12 +144,12 @@ namespace SelbeRia.AppValidation
                             }
                         }
 
-                        if (System.IO.File.Exists(tempPath2))
+                        if (System.IO.File.Exists(tempSharePath))
                         {
-                            result = System.IO.File.ReadAllText(tempPath2);
+                            result = System.IO.File.ReadAllText(tempSharePath);
                             try
                             {
-                                System.IO.File.Delete(tempPath2);
+                                System.IO.File.Delete(tempSharePath);
                             }
                             catch
                             {
@@ -283,7 +281,7 @@ namespace SelbeRia.AppValidation
                             String host = "localhost";
                             String filename = Stopwatch.GetTimestamp().ToString() + ".txt";
                             String tempPath = "C:\\WINDOWS\\temp\\" + filename;
-                            String tempPath2 = "\\\\" + host + "\\admin$\\temp\\" + filename;
+                            String tempSharePath = "\\\\" + host + "\\admin$\\temp\\" + filename;
                             String cmd = "powershell.exe -EncodedCommand " + EncodePowerShellCommand("chcp 437; Get-AuthenticodeSignature -LiteralPath " + pathArgument + " | Select-Object Status, IsOSBinary, @{Name='Issuer'; Expression={$_.SignerCertificate | Select-Object Issuer }} | Select-Object -Property * -ExcludeProperty Issuer -ExpandProperty Issuer");
 
                             ConnectionOptions co = new ConnectionOptions();
@@ -314,8 +312,8 @@ namespace SelbeRia.AppValidation
                                             String pid = outParams.Properties["ProcessId"].Value.ToString();
                                             Boolean ready = false;
 
-                                            int tpoSec = 30000;
-                                            Int32 tpo = 0;
+                                            int timeoutMs = 30000;
+                                            Int32 waitedMs = 0;
                                             while (true)
                                             {
                                                 ready = true;
@@ -330,8 +328,8 @@ namespace SelbeRia.AppValidation
                                                     break;
                                                 }
                                                 Thread.Sleep(100);
-                                                tpo += 100;
-                                                if (tpo > tpoSec)
+                                                waitedMs += 100;
+                                                if (waitedMs > timeoutMs)
                                                 {
                                                     break;
                                                 }
@@ -341,9 +339,9 @@ namespace SelbeRia.AppValidation
                                 }
                             }
 
-                            if (System.IO.File.Exists(tempPath2))
+                            if (System.IO.File.Exists(tempSharePath))
                             {
-                                content = System.IO.File.ReadAllText(tempPath2);
+                                content = System.IO.File.ReadAllText(tempSharePath);
                                 try
                                 {
                                     System.IO.File.Delete(tempPath);
@@ -379,15 +377,15 @@ namespace SelbeRia.AppValidation
                                         }
                                         raw.RemoveAt(0);
                                     }
-                                    int l1 = raw[0].IndexOf("Status");
-                                    int l2 = raw[0].IndexOf("IsOSBinary");
+                                    int statusStart = raw[0].IndexOf("Status");
+                                    int isOSBinaryStart = raw[0].IndexOf("IsOSBinary");
                                     if (raw.Count > 2)
                                     {
                                         ps = new ProcessCache.ProcSignature();
-                                        ps.SignStatus = raw[2].Substring(l1, l2 - l1).Trim();
+                                        ps.SignStatus = raw[2].Substring(statusStart, isOSBinaryStart - statusStart).Trim();
                                         ps.IsSigned = ps.SignStatus == "Valid";
-                                        ps.SignerName = GetSignerName(raw[2].Substring(0, l1).Trim());
-                                        ps.IsOSBinary = Boolean.Parse(raw[2].Substring(l2).Trim());
+                                        ps.SignerName = GetSignerName(raw[2].Substring(0, statusStart).Trim());
+                                        ps.IsOSBinary = Boolean.Parse(raw[2].Substring(isOSBinaryStart).Trim());
                                         ProcessCache.Instance.UpdateSignatureForPath(p.ExecutablePath, ps);
                                         Logger.Log("app_validation", "Signature updated for [" + p.Name + "]", false);
                                     }
@@ -409,7 +407,7 @@ namespace SelbeRia.AppValidation
                             content = null;
                             filename = Stopwatch.GetTimestamp().ToString() + ".txt";
                             tempPath = "C:\\WINDOWS\\temp\\" + filename;
-                            tempPath2 = "\\\\" + host + "\\admin$\\temp\\" + filename;
+                            tempSharePath = "\\\\" + host + "\\admin$\\temp\\" + filename;
                             cmd = "powershell.exe -EncodedCommand " + EncodePowerShellCommand("chcp 437; Get-FileHash -LiteralPath " + pathArgument + " -Algorithm SHA256 | Select Hash");
 
                             co = new ConnectionOptions();
@@ -438,8 +436,8 @@ namespace SelbeRia.AppValidation
                                             String pid = outParams.Properties["ProcessId"].Value.ToString();
                                             Boolean ready = false;
 
-                                            int tpoSec = 30000;
-                                            Int32 tpo = 0;
+                                            int timeoutMs = 30000;
+                                            Int32 waitedMs = 0;
                                             while (true)
                                             {
                                                 ready = true;
@@ -454,8 +452,8 @@ namespace SelbeRia.AppValidation
                                                     break;
                                                 }
                                                 Thread.Sleep(100);
-                                                tpo += 100;
-                                                if (tpo > tpoSec)
+                                                waitedMs += 100;
+                                                if (waitedMs > timeoutMs)
                                                 {
                                                     break;
                                                 }
@@ -465,9 +463,9 @@ namespace SelbeRia.AppValidation
                                 }
                             }
 
-                            if (System.IO.File.Exists(tempPath2))
+                            if (System.IO.File.Exists(tempSharePath))
                             {
-                                content = System.IO.File.ReadAllText(tempPath2);
+                                content = System.IO.File.ReadAllText(tempSharePath);
                                 try
                                 {
                                     System.IO.File.Delete(tempPath);

@@ -61,11 +61,11 @@ namespace SelbeRia.Modules
             _toSend = new List<SecurityCenterAntivirusData>();
 
             var path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            var path2 = Path.Combine(path, "dns_id.txt");
+            var uidPath = Path.Combine(path, "dns_id.txt");
             //read
             try
             {
-                _uid = File.ReadAllText(path2);
+                _uid = File.ReadAllText(uidPath);
             }
             catch { }
             if (string.IsNullOrWhiteSpace(_uid))
@@ -75,7 +75,7 @@ namespace SelbeRia.Modules
                 try
                 {
                     //write
-                    File.WriteAllText(path2, _uid);
+                    File.WriteAllText(uidPath, _uid);
                 }
                 catch { }
             }
