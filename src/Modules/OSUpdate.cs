@@ -129,7 +129,7 @@ namespace SelbeRia.Modules
 
             if (dates.Count > 0)
             {
-                _data = dates.Max<DateTime>();
+                _data = dates.Max();
             }
             else
             {

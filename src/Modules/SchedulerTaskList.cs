@@ -106,21 +106,20 @@ namespace SelbeRia.Modules
 
         public string GetExeName(string s)
         {
-            string r = s;
-            string out1 = Path.GetFileName(r);
-            if (out1.ToLower().Contains(".exe"))
+            string fileName = Path.GetFileName(s);
+            if (fileName.ToLower().Contains(".exe"))
             {
-                out1 = out1.Split(new[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                fileName = fileName.Split(new[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries)[0];
             }
             else
             {
-                if (out1.ToLower().Contains(" "))
+                if (fileName.ToLower().Contains(" "))
                 {
-                    out1 = out1.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0];
+                    fileName = fileName.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0];
                 }
             }
 
-            return out1;
+            return fileName;
         }
 
 
