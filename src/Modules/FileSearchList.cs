@@ -157,7 +157,7 @@ namespace SelbeRia.Modules
                                 parameters.Properties.Add("ProcessStartupInformation", procInstance, CimType.Object);
 
                                 var procRes = procClass.InvokeMethod("Create", parameters, null);
-                                DateTime elapsed = DateTime.Now.AddSeconds(30);
+                                DateTime deadline = DateTime.Now.AddSeconds(30);
                                 if (procRes.Properties["returnValue"].Value.ToString() == "0")
                                 {
                                     String pid = procRes.Properties["ProcessId"].Value.ToString();
@@ -177,7 +177,7 @@ namespace SelbeRia.Modules
                                         if (stopped)
                                             break;
                                         Thread.Sleep(1000);
-                                        if (DateTime.Now > elapsed)
+                                        if (DateTime.Now > deadline)
                                         {
                                             if (proc == null)
                                                 break;
