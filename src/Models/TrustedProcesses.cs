@@ -19,7 +19,6 @@ namespace SelbeRia
         /// <returns>task</returns>
         public static async Task<object> Update(APIClient api)
         {
-            items = new JArray();
             ApiResult res = api.Call(new { method = "process_trusted_processes" });
             if (res.Success)
             {

@@ -251,7 +251,7 @@ namespace SelbeRia
             return resData;
         }
 
-        public string URL => this.url;
+        public string URL => this.baseAddress;
 
         public string DownloadString(string url)
         {

@@ -21,7 +21,7 @@ namespace SelbeRia
                 File.WriteAllText(backupPath, "{\"adapters\":{}}");
             }
             backupStr = File.ReadAllText(backupPath);
-            JObject jo = null;
+            JObject jo = JObject.Parse("{\"adapters\":{}}");
             if (!string.IsNullOrWhiteSpace(backupStr))
             {
                 jo = JObject.Parse(backupStr);

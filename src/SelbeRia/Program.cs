@@ -53,7 +53,7 @@ namespace SelbeRia
             var commands =
                 string.Concat(args)
                 
-                .Split("--".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)
+                .Split("--", StringSplitOptions.RemoveEmptyEntries)
                 .ToList()
                 .Select(x => 
                 {
@@ -64,6 +64,7 @@ namespace SelbeRia
                     }
                     return new Argument() { Key = x.ToLower(), Value = null };
                 })
+                .DistinctBy(x => x.Key)
                 .ToDictionary(x => x.Key, x => x);
 
 
@@ -208,6 +209,7 @@ namespace SelbeRia
                     Console.CancelKeyPress += (c_sender, c_args) =>
                     {
                         Console.WriteLine("Agent: shutting down...");
+                        c_args.Cancel = true;
 
                         scheduler.Stop();
                     };

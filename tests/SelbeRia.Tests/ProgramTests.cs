@@ -72,7 +72,7 @@ namespace SelbeRia.Tests
             string dir = InstalledProgram();
             Assert.Contains("Service deleted", RunToEnd(dir, "--uninstall"));
             Assert.False(File.Exists(Path.Combine(dir, "scm", "SelbeRia")));
-            string again = RunToEnd(dir, "--uninstall");
+            string again = RunToEnd(dir, "--uninstall --uninstall");
             Assert.Contains("Error occured:", again);
             Assert.Contains("[SC] OpenService FAILED 1060:", again);
         }
@@ -115,8 +115,10 @@ namespace SelbeRia.Tests
             server.WaitFor("send_data_services");
             Process.Start("kill", "-INT " + agent.Id).WaitForExit();
             Assert.True(agent.WaitForExit(20000));
+            Assert.Equal(0, agent.ExitCode);
             Assert.Contains("Agent: running in console mode", output.Result);
             Assert.Contains("Agent: shutting down...", output.Result);
+            Assert.Contains("Agent: stopped", output.Result);
         }
 
         [Fact]

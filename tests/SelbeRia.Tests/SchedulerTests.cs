@@ -66,6 +66,7 @@ namespace SelbeRia.Tests
             repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"] = JArray.FromObject(new[] { new { SettingID = adapter.Id, DNSServerSearchOrder = new[] { "192.0.2.53" } } });
             Agent.Wmi(dir, repository.ToString());
             using var server = ExampleServer();
+            File.WriteAllText(Path.Combine(dir, "dns_backup.json"), "");
             CoreTests.WriteSettings(dir, "{\"url\":\"" + server.Url + "\",\"interval\":60,\"dns\":[\"198.51.100.53\",\"198.51.100.54\"]}");
             var scheduler = new Scheduler(new AutoResetEvent(false), false);
             scheduler.Start();

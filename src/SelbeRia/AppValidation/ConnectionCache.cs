@@ -136,8 +136,9 @@ namespace SelbeRia.AppValidation
                             Thread.Sleep(100);
 
                             String pid = outParams.Properties["ProcessId"].Value.ToString();
-                            ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
-                            List<ManagementObject> mos = searcher.Get().Cast<ManagementObject>().ToList();
+                            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
+                            using ManagementObjectCollection found = searcher.Get();
+                            List<ManagementObject> mos = found.Cast<ManagementObject>().ToList();
                             if (!mos.Any())
                             {
                                 ready = false;
@@ -258,7 +259,7 @@ namespace SelbeRia.AppValidation
                             if (proc.Signature != null)
                             {
                                 VerifyEntrySignature(item);
-                                return;
+                                continue;
                             }
                         }
                         else
@@ -317,8 +318,9 @@ namespace SelbeRia.AppValidation
                                             while (true)
                                             {
                                                 ready = true;
-                                                ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
-                                                IEnumerable<ManagementObject> mos = searcher.Get().Cast<ManagementObject>();
+                                                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
+                                                using ManagementObjectCollection found = searcher.Get();
+                                                IEnumerable<ManagementObject> mos = found.Cast<ManagementObject>();
                                                 if (mos.Any())
                                                 {
                                                     ready = false;
@@ -441,8 +443,9 @@ namespace SelbeRia.AppValidation
                                             while (true)
                                             {
                                                 ready = true;
-                                                ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
-                                                IEnumerable<ManagementObject> mos = searcher.Get().Cast<ManagementObject>();
+                                                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
+                                                using ManagementObjectCollection found = searcher.Get();
+                                                IEnumerable<ManagementObject> mos = found.Cast<ManagementObject>();
                                                 if (mos.Any())
                                                 {
                                                     ready = false;
@@ -479,7 +482,7 @@ namespace SelbeRia.AppValidation
                             if (!String.IsNullOrWhiteSpace(content))
                             {
                                 List<String> raw = content.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
-                                if (raw.Count > 2)
+                                if (raw.Count > 2 && ps != null)
                                 {
                                     ps.Checksum = raw[2].Trim();
                                     ProcessCache.Instance.UpdateSignatureForPath(p.ExecutablePath, ps);

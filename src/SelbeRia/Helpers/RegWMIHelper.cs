@@ -33,9 +33,9 @@ namespace SelbeRia.Helpers
 
         private static ManagementBaseObject Invoke(string method, uint hive, string key, string name)
         {
-            ManagementClass mc = new ManagementClass("stdRegProv");
+            using ManagementClass mc = new ManagementClass("stdRegProv");
             mc.Scope = new ManagementScope(@"\\.\root\cimv2");
-            ManagementBaseObject inParams = mc.GetMethodParameters(method);
+            using ManagementBaseObject inParams = mc.GetMethodParameters(method);
             inParams["hDefKey"] = hive;
             inParams["sSubKeyName"] = key;
             if (name != null)
