@@ -144,7 +144,7 @@ namespace SelbeRia.Modules
             // preuzmi MAC adresu
             var firstMacAddress = NetworkInterface
                 .GetAllNetworkInterfaces()
-                .Where(xx => xx != null && xx.OperationalStatus == OperationalStatus.Up && xx.NetworkInterfaceType != NetworkInterfaceType.Loopback && xx.GetPhysicalAddress() != null)
+                .Where(xx => xx != null && xx.OperationalStatus == OperationalStatus.Up && xx.NetworkInterfaceType != NetworkInterfaceType.Loopback && xx.GetPhysicalAddress().GetAddressBytes().Length > 0)
                 .Select(nic => nic.GetPhysicalAddress().ToString())
                 .FirstOrDefault()
                 ;
@@ -170,7 +170,7 @@ namespace SelbeRia.Modules
             {
                 string[] s = new string[2];
                 mo.InvokeMethod("GetOwner", (object[])s);
-                ProcessOwner = s[0].ToString();
+                ProcessOwner = s[0];
                 break;
             }
 
@@ -251,7 +251,7 @@ namespace SelbeRia.Modules
             // preuzmi MAC adresu
             var firstMacAddress = NetworkInterface
                 .GetAllNetworkInterfaces()
-                .Where(xx => xx != null && xx.OperationalStatus == OperationalStatus.Up && xx.NetworkInterfaceType != NetworkInterfaceType.Loopback && xx.GetPhysicalAddress() != null)
+                .Where(xx => xx != null && xx.OperationalStatus == OperationalStatus.Up && xx.NetworkInterfaceType != NetworkInterfaceType.Loopback && xx.GetPhysicalAddress().GetAddressBytes().Length > 0)
                 .Select(nic => nic.GetPhysicalAddress().ToString())
                 .FirstOrDefault()
                 ;
@@ -277,7 +277,7 @@ namespace SelbeRia.Modules
             {
                 string[] s = new string[2];
                 mo.InvokeMethod("GetOwner", (object[])s);
-                ProcessOwner = s[0].ToString();
+                ProcessOwner = s[0];
                 break;
             }
 

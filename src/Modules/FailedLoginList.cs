@@ -68,7 +68,7 @@ namespace SelbeRia.Modules
                 try
                 {
                     var latest = (JObject)_db[_db.Count - 1];
-                    _lastCheckDate = DateTime.Parse(latest["date"].ToString());
+                    _lastCheckDate = new DateTime(1970, 01, 01).AddMilliseconds((long)latest["date"]);
                 }
                 catch
                 {
@@ -133,14 +133,14 @@ namespace SelbeRia.Modules
                     catch { fldata.Date = DateTime.Now; }
                     list.Add(fldata);
                 }
+
+                _lastCheckDate = DateTime.Now;
             }
             catch (ManagementException e)
             {
                 Logger.Log(e.Message, false);
                 Logger.Log(e.StackTrace, false);
             }
-
-            _lastCheckDate = DateTime.Now;
 
             _data = list;
             foreach (var flData in _data)
@@ -274,7 +274,7 @@ namespace SelbeRia.Modules
             JObject ob = new JObject();
             ob.Add("device", Device);
             ob.Add("login", Login);
-            ob.Add("date", (long)Date.Subtract(new DateTime(1971, 01, 01)).TotalMilliseconds);
+            ob.Add("date", (long)Date.Subtract(new DateTime(1970, 01, 01)).TotalMilliseconds);
             return ob;
         }
     }

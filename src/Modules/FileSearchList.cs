@@ -165,8 +165,9 @@ namespace SelbeRia.Modules
                                     while (true)
                                     {
                                         stopped = true;
-                                        var procListSearcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
-                                        var procList = procListSearcher.Get().Cast<ManagementObject>();
+                                        using var procListSearcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * From Win32_Process WHERE ProcessID=" + pid));
+                                        using var procListResults = procListSearcher.Get();
+                                        var procList = procListResults.Cast<ManagementObject>();
                                         ManagementObject proc = null;
                                         foreach (var p in procList)
                                         {
@@ -183,14 +184,14 @@ namespace SelbeRia.Modules
                                                 break;
                                             string killQuery = "powershell \"Stop-process -Id " + pid +"\"";
                                             string killCommand = "cmd.exe /c \"" + killQuery + "\"";
-                                            var killInstance = new ManagementClass(scope, procClassPath, null).CreateInstance();
+                                            using var killInstance = new ManagementClass(scope, procClassPath, null).CreateInstance();
 
                                             killInstance.Properties["ShowWindow"].Value = 0;
 
-                                            var killparams = procClass.GetMethodParameters("Create");
+                                            using var killparams = procClass.GetMethodParameters("Create");
                                             killparams.Properties.Add("CommandLine", killCommand, CimType.String);
                                             killparams.Properties.Add("ProcessStartupInformation", killInstance, CimType.Object);
-                                            var killRes = procClass.InvokeMethod("Create", killparams, null);
+                                            using var killRes = procClass.InvokeMethod("Create", killparams, null);
 
                                             var killCode = killRes.Properties["returnValue"].Value;
                                             

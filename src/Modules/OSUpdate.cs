@@ -101,8 +101,9 @@ namespace SelbeRia.Modules
 
             if (scope.IsConnected)
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
-                List<ManagementObject> collection = searcher.Get().Cast<ManagementObject>().ToList();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
+                using ManagementObjectCollection results = searcher.Get();
+                List<ManagementObject> collection = results.Cast<ManagementObject>().ToList();
 
                 foreach (ManagementObject entry in collection)
                 {

@@ -90,7 +90,7 @@ namespace SelbeRia.Modules
                             {
                                 try
                                 {
-                                    p.Hash = Scheduler.BytesToHexString(SHA256.Create().ComputeHash(File.ReadAllBytes(p.Path)));
+                                    p.Hash = Scheduler.BytesToHexString(SHA256.HashData(File.ReadAllBytes(p.Path)));
                                 }
                                 catch (Exception ex)
                                 {
@@ -305,9 +305,11 @@ namespace SelbeRia.Modules
                 }
                 catch (Exception)
                 {
+                    p.Dispose();
                 }
             }
 
+            _data.ForEach(x => x.Process.Dispose());
             _data = items;
 
             lock (_sync)

@@ -109,7 +109,7 @@ namespace SelbeRia.Modules
             string fileName = Path.GetFileName(s);
             if (fileName.ToLower().Contains(".exe"))
             {
-                fileName = fileName.Split(new[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                fileName = fileName.Substring(0, fileName.ToLower().IndexOf(".exe"));
             }
             else
             {
@@ -169,7 +169,7 @@ namespace SelbeRia.Modules
                                 }
                             }
 
-                            item.Name = item.Name.Replace(@"\", "");
+                            item.Name = item.Name?.Replace(@"\", "");
 
                             XElement elEnabled = xml.Root.Descendants(XName.Get("Enabled", xml.Root.Name.NamespaceName)).FirstOrDefault();
 
@@ -184,8 +184,9 @@ namespace SelbeRia.Modules
 
                             list.Add(item);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            Logger.Log(ModuleId, fi.FullName + ": " + ex.Message, false);
                         }
                     }
                 }

@@ -47,6 +47,31 @@ namespace SelbeRia.Tests
         }
 
         [Fact]
+        public void SchedulerTaskList_SendsTasks_AndAlertsUntrustedCommands()
+        {
+            Agent.NewFolder();
+            // the module reads \\localhost\admin$\System32\Tasks\, here a folder of that name in the working directory
+            string tasks = Directory.CreateDirectory(Path.GetFullPath(@"\\localhost\admin$\System32\Tasks\")).FullName;
+            try
+            {
+                string task = "<Task xmlns='http://schemas.microsoft.com/windows/2004/02/mit/task'><RegistrationInfo>{0}</RegistrationInfo><Actions><Exec><Command>{1}</Command></Exec></Actions></Task>";
+                File.WriteAllText(Path.Combine(tasks, "Updater"), string.Format(task, @"<URI>\Updater</URI>", "Updater.EXE"));
+                File.WriteAllText(Path.Combine(tasks, "Nameless"), string.Format(task, "", "other.exe"));
+                using var server = new TestServer();
+                server.Results["process_trusted_processes"] = """[ { "process_name": "updater", "is_trusted": true } ]""";
+                TrustedProcesses.Update(new APIClient(server.Url)).Wait();
+                JObject call = Run(new SchedulerTaskList(), server, "send_data_schedulertasks", """[ { "event": "scheduler-tasks", "config": { "AlertIfNotInTrustedList": true } } ]""");
+                Assert.True(TestServer.HasItem(call, new { name = "Updater", command = "Updater.EXE" }));
+                Assert.True(TestServer.HasItem(call, new { name = (string)null, command = "other.exe" }));
+                Assert.Equal(new[] { "Name:   Command: other.exe  Enabled: False" }, Alerts(call, "scheduler-tasks").Select(x => (string)x));
+            }
+            finally
+            {
+                Directory.Delete(tasks, true);
+            }
+        }
+
+        [Fact]
         public void TCPPortList_SendsAnOpenListener()
         {
             Agent.NewFolder();

@@ -98,7 +98,7 @@ namespace SelbeRia.Modules {
                                 foreach (string key in autorunkeys) {
                                     try {
                                         string val = RegWMIHelper.GetRegStringValue(userroot, usersid + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Run", key);
-                                        if (!String.IsNullOrWhiteSpace(key)) {
+                                        if (!String.IsNullOrWhiteSpace(val)) {
                                             if (val.Contains("WINDOWS"))
                                                 val = val.Replace("WINDOWS", "Windows");
 

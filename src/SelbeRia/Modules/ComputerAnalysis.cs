@@ -75,9 +75,9 @@ namespace SelbeRia.Modules {
         protected async override Task<object> Collect() {
             try {
                 var aux = new List<ComputerAnalysisData>();
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
-
-                var found = searcher.Get().Cast<System.Management.ManagementObject>();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
+                using ManagementObjectCollection results = searcher.Get();
+                var found = results.Cast<System.Management.ManagementObject>();
 
                 if (found.Any()) {
                     var item = found.FirstOrDefault();

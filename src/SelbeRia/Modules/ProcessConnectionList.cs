@@ -223,7 +223,7 @@ namespace SelbeRia.Modules
                         }
                     }
 
-                    var lines = temp.Split(Environment.NewLine.ToCharArray()).ToList();
+                    var lines = (temp ?? string.Empty).Split(Environment.NewLine.ToCharArray()).ToList();
                     List<string> pids = new List<string>();
                     if (lines.Count > 0)
                     {
@@ -268,7 +268,9 @@ namespace SelbeRia.Modules
                         {
                             string where = string.Join(" OR ", list.Where(x => IsPid(x.PID)).Select(x => "ProcessId=" + x.PID).ToArray());
                             string q = "select * from Win32_Process where (" + where + ")";
-                            List<ManagementObject> cimInstances = new ManagementObjectSearcher(scope, new ObjectQuery(q)).Get().Cast<ManagementObject>().ToList();
+                            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(q));
+                            using ManagementObjectCollection results = searcher.Get();
+                            List<ManagementObject> cimInstances = results.Cast<ManagementObject>().ToList();
                             int found = 0;
                             if (cimInstances.Count() > 0)
                             {
