@@ -183,6 +183,10 @@ namespace SelbeRia.Modules
 
                             AddToSend(toSend);
                         }
+                        else
+                        {
+                            Logger.Log(ModuleId, "cannot read the update date from ScannerVersion: " + esetUpdateString, false);
+                        }
                     }
 
                     if (!parsed && Scheduler.Instance._debug)

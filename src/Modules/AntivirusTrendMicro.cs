@@ -270,7 +270,7 @@ namespace SelbeRia.Modules
             if (res.Success)
             {
                 Logger.Log(this.ModuleId, "information sent", true);
-
+                this._toSend.Clear();
 
                 if (alerts.Count > 0)
                 {
@@ -282,7 +282,6 @@ namespace SelbeRia.Modules
                 }
             }
 
-            this._toSend.Clear();
             return null;
         }
 

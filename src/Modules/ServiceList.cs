@@ -77,10 +77,18 @@ namespace SelbeRia.Modules
             {
                 return null;
             }
-            ApiResult res = ApiClient.Call(new { method = "send_data_services", data = _toSend.Select(x => x.ToJobject()).ToList(), device = Environment.MachineName });
+            List<JToken> data;
             lock (_sync)
             {
-                _toSend.Clear();
+                data = _toSend.Select(x => x.ToJobject()).ToList();
+            }
+            ApiResult res = ApiClient.Call(new { method = "send_data_services", data, device = Environment.MachineName });
+            if (res.Success)
+            {
+                lock (_sync)
+                {
+                    _toSend.RemoveRange(0, data.Count);
+                }
             }
             return null;
         }

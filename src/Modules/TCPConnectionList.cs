@@ -87,12 +87,17 @@ namespace SelbeRia.Modules
             {
                 return null;
             }
-            ApiResult res = ApiClient.Call(new { method = "send_data_tcpconnections", data = _toSend.Select(x => x.ToJobject()).ToList(), device = Environment.MachineName });
+            List<JToken> data;
+            lock (_sync)
+            {
+                data = _toSend.Select(x => x.ToJobject()).ToList();
+            }
+            ApiResult res = ApiClient.Call(new { method = "send_data_tcpconnections", data, device = Environment.MachineName });
             if (res.Success)
             {
                 lock (_sync)
                 {
-                    _toSend.Clear();
+                    _toSend.RemoveRange(0, data.Count);
                 }
             }
             return null;

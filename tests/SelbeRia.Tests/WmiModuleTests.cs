@@ -71,6 +71,15 @@ namespace SelbeRia.Tests
             JObject later = Run(module, server, "send_data_failedlogin", """[ { "event": "failedlogin", "config": { "treshold": 60 } } ]""", x => x != call);
             Assert.Equal(new[] { "trudy" }, later["inventory"].Select(x => (string)x["login"]));
             Assert.Empty(later["alerts"]);
+
+            // after a restart the module checks from the date of the last login it stored
+            Agent.Wmi(dir, $$"""
+            { "root\\cimv2": { "Win32_NTLogEvent": [
+                { "LogFile": "Security", "EventCode": 4625, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddMinutes(5))}}", "InsertionStrings": [ "", "", "", "", "", "eve" ] },
+                { "LogFile": "Security", "EventCode": 4625, "TimeGenerated": "{{Agent.Dmtf(DateTime.Now.AddHours(-2))}}", "InsertionStrings": [ "", "", "", "", "", "oscar" ] } ] } }
+            """);
+            JObject restarted = Run(new FailedLoginList(), server, "send_data_failedlogin", """[ { "event": "failedlogin", "config": { "treshold": 60 } } ]""", x => x != call && x != later);
+            Assert.Equal(new[] { "eve" }, restarted["inventory"].Select(x => (string)x["login"]));
         }
 
         [Fact]
@@ -82,14 +91,17 @@ namespace SelbeRia.Tests
                 "HKEY_LOCAL_MACHINE": {
                   "SYSTEM\\CurrentControlSet\\Control\\hivelist": { "\\REGISTRY\\USER\\S-1-5-21-1000": "x", "\\REGISTRY\\MACHINE\\SYSTEM": "y" },
                   "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run": { "Updater": "C:\\Tools\\updater.exe", "Legacy": "legacy32.exe -background", "Quoted": "\"quoted32.exe\" -silent" } },
-                "HKEY_USERS": { "S-1-5-21-1000\\Software\\Microsoft\\Windows\\CurrentVersion\\Run": { "OneDrive": "C:\\Users\\alice\\OneDrive.exe" } } } }
+                "HKEY_USERS": { "S-1-5-21-1000\\Software\\Microsoft\\Windows\\CurrentVersion\\Run": { "OneDrive": "C:\\Users\\alice\\OneDrive.exe", "Empty": "" } } } }
             """);
             using var server = new TestServer();
             server.Results["process_trusted_processes"] = """[ { "process_name": "legacy32", "is_trusted": true }, { "process_name": "quoted32", "is_trusted": true } ]""";
             TrustedProcesses.Update(new APIClient(server.Url)).Wait();
+            // a failed update keeps the list it had
+            TrustedProcesses.Update(new APIClient("http://127.0.0.1:" + TestServer.FreePort() + "/")).Wait();
             JObject call = Run(new AutorunList(), server, "send_data_autorun", """[ { "event": "autorun", "config": { "blockIfNotTrusted": false } } ]""");
             Assert.True(TestServer.HasItem(call, new { entry = "Updater", value = @"C:\Tools\updater.exe" }));
             Assert.True(TestServer.HasItem(call, new { entry = "OneDrive", value = @"C:\Users\alice\OneDrive.exe" }));
+            Assert.False(TestServer.HasItem(call, new { entry = "Empty" }));
             Assert.Contains(@"Entry: OneDrive Value: C:\Users\alice\OneDrive.exe", AlertTexts(call, "autorun"));
             Assert.DoesNotContain("Entry: Legacy Value: legacy32.exe -background", AlertTexts(call, "autorun"));
             Assert.DoesNotContain("Entry: Quoted Value: \"quoted32.exe\" -silent", AlertTexts(call, "autorun"));
@@ -216,13 +228,20 @@ namespace SelbeRia.Tests
         public void SecurityCenterModules_SendProducts_AndAlertDisabledAntivirusAndOtherFirewall()
         {
             string dir = Agent.NewFolder();
-            Agent.Wmi(dir, """
+            string products = """
             { "\\\\.\\root\\SecurityCenter2": {
                 "AntiVirusProduct": [ { "displayName": "Example AV", "pathToSignedProductExe": "exampleav.exe", "productState": 397568 } ],
                 "FirewallProduct": [ { "displayName": "Example Firewall", "pathToSignedProductExe": "examplefw.exe" } ] } }
-            """.Replace("\\\\\\\\.\\\\", ""));
+            """.Replace("\\\\\\\\.\\\\", "");
+            string policy = """[ { "event": "security-center-av", "config": { "alertIfDisabled": true } } ]""";
             using var server = new TestServer();
-            JObject av = Run(new SecurityCenterAntivirus(), server, "send_data_scav", """[ { "event": "security-center-av", "config": { "alertIfDisabled": true } } ]""");
+            // a running product whose path differs from the process name in letter case is not disabled
+            Agent.Wmi(dir, products.Replace("exampleav", System.Diagnostics.Process.GetCurrentProcess().ProcessName.ToUpper()));
+            JObject running = Run(new SecurityCenterAntivirus(), server, "send_data_scav", policy);
+            Assert.Empty(running["alerts"]);
+
+            Agent.Wmi(dir, products);
+            JObject av = Run(new SecurityCenterAntivirus(), server, "send_data_scav", policy, x => x != running);
             Assert.True(TestServer.HasItem(av, new { display_name = "Example AV", state = "397568", instance_guid = "-" }));
             Assert.Equal(new[] { "Antivirus disabled" }, AlertTexts(av, "security-center-av"));
 
@@ -235,6 +254,13 @@ namespace SelbeRia.Tests
         public void InventoryModules_SendRepositoryObjects()
         {
             string dir = Agent.NewFolder();
+            // what a rejected send carried goes with the next one
+            Agent.Wmi(dir, """{ "root\\cimv2": { "Win32_Service": [ { "Name": "Fax" } ] } }""");
+            var services = new ServiceList();
+            using (var rejecting = new TestServer { Rejects = true })
+            {
+                Run(services, rejecting, "send_data_services");
+            }
             Agent.Wmi(dir, """
             { "root\\cimv2": {
                 "Win32_Service": [ { "Name": "Spooler", "DisplayName": "Print Spooler", "State": "Running", "StartMode": "Auto", "PathName": "C:\\Windows\\spoolsv.exe" } ],
@@ -246,8 +272,9 @@ namespace SelbeRia.Tests
                 "SYSTEM\\CurrentControlSet\\Services\\SharedAccess\\Parameters\\FirewallPolicy\\PublicProfile": { "EnableFirewall": 0 } } } }
             """);
             using var server = new TestServer();
-            Assert.True(TestServer.HasItem(Run(new ServiceList(), server, "send_data_services"),
-                new { name = "Spooler", displayname = "Print Spooler", state = "Running", startmode = "Auto", path = @"C:\Windows\spoolsv.exe" }));
+            JObject sent = Run(services, server, "send_data_services");
+            Assert.True(TestServer.HasItem(sent, new { name = "Spooler", displayname = "Print Spooler", state = "Running", startmode = "Auto", path = @"C:\Windows\spoolsv.exe" }));
+            Assert.True(TestServer.HasItem(sent, new { name = "Fax" }));
             JObject usb = Run(new USBStorageList(), server, "send_data_usbstorage");
             Assert.Equal(new[] { "Stick" }, usb["data"].Select(x => (string)x["model"]));
             Assert.True(TestServer.HasItem(usb, new { serialnumber = "42", size = "32000000000", pnpdeviceid = "-" }));

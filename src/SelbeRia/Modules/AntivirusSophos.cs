@@ -35,7 +35,7 @@ namespace SelbeRia.Modules
                 var item = new JObject();
                 item.Add("device", this.Device);
                 item.Add("version", this.Version);
-                item.Add("update", (long)this.UpdateDate.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds);
+                item.Add("update", (long)this.UpdateDate.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds);
                 return item;
             }
         }

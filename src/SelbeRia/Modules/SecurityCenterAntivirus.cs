@@ -119,7 +119,7 @@ namespace SelbeRia.Modules
 
                         }
                         catch { }
-                        return name; }).Where(x => !string.IsNullOrWhiteSpace(x) && exProcNames.Contains(x)).ToArray();
+                        return name; }).Where(x => !string.IsNullOrWhiteSpace(x) && exProcNames.Contains(x, StringComparer.OrdinalIgnoreCase)).ToArray();
                     if (procs.Length == 0)
                     {
                         alert.AddInfo("Antivirus disabled");
@@ -161,7 +161,9 @@ namespace SelbeRia.Modules
                 if (scope.IsConnected)
                 {
                     string query = "select * from AntiVirusProduct";
-                    var avlist = new ManagementObjectSearcher(scope, new ObjectQuery(query)).Get().Cast<ManagementObject>().ToList();
+                    using var searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
+                    using var results = searcher.Get();
+                    var avlist = results.Cast<ManagementObject>().ToList();
                     var tempList = new List<SecurityCenterAntivirusData>();
                     foreach (ManagementObject wmiObject in avlist)
                     {

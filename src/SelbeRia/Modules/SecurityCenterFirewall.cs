@@ -136,7 +136,9 @@ namespace SelbeRia.Modules
                 if (scope.IsConnected)
                 {
                     string query = "select * from FirewallProduct";
-                    var fwlist = new ManagementObjectSearcher(scope, new ObjectQuery(query)).Get().Cast<ManagementObject>().ToList();
+                    using var searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
+                    using var results = searcher.Get();
+                    var fwlist = results.Cast<ManagementObject>().ToList();
                     var tempList = new List<SecurityCenterFirewallData>();
                     foreach (ManagementObject wmiObject in fwlist)
                     {
