@@ -10,7 +10,6 @@ namespace SelbeRia
 {
     public class APIClient
     {
-        private string url;
         private string baseAddress;
 
         public APIClient(string address)
